@@ -3,6 +3,37 @@ using System.Xml.Serialization;
 
 namespace GameLauncherCore;
 
+public class VersionInfo
+{
+    [XmlAttribute] public string Name;
+    /// <summary>
+    /// Absent from the XML means null; the planner then uses Name.
+    /// </summary>
+    [XmlAttribute] public string? AppName;
+    [XmlAttribute] public string Version;
+    /// <summary>
+    /// Bundle and single-file URLs are appended to this, so it ends with '/'.
+    /// </summary>
+    [XmlAttribute] public string BaseDownloadURL;
+    [XmlAttribute] public CompressionFormat CompressionFormat;
+    /// <summary>
+    /// A regular expression over relative paths; files it matches are only checked for existence.
+    /// Absent from the XML means null.
+    /// </summary>
+    [XmlAttribute] public string? IgnoredPathsRegex;
+    public List<VersionItem> Files;
+    public List<SmartBundleInfo>? SmartBundles;
+
+    public VersionInfo()
+    {
+        Name = "";
+        Version = "";
+        BaseDownloadURL = "";
+        CompressionFormat = CompressionFormat.LZMA;
+        Files = new List<VersionItem>();
+    }
+}
+
 public class VersionItem
 {
     [XmlAttribute] public string Path;

@@ -1,5 +1,4 @@
 using System.IO.Hashing;
-using GameLauncherCore.Logging;
 
 namespace GameLauncherCore
 {

@@ -1,5 +1,3 @@
-using GameLauncherCore.Logging;
-
 namespace GameLauncherCore.DownloadMonitor.Models;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using GameLauncherCore.DownloadMonitor.Interfaces;
 using GameLauncherCore.DownloadMonitor.Models;
-using GameLauncherCore.DownloadMonitor.Utils;
 
 namespace GameLauncherCore.DownloadMonitor.Services;
 

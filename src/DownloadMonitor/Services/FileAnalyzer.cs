@@ -11,7 +11,7 @@ public class FileAnalyzer : IFileAnalyzer
 {
     private Action<string>? _logger;
 
-    public event EventHandler<(int processed, int total)>? ProgressChanged;
+    public event EventHandler<(int current, int total)>? ProgressChanged;
 
     public FileAnalyzer(Action<string>? logger = null)
     {

@@ -173,7 +173,7 @@ public class FileProcessor(Action<string>? logger = null, int maxConcurrentProce
                 // Legacy tar format handling
                 switch (task.CompressionFormat)
                 {
-                    case CompressionFormat.GDeflate:
+                    case CompressionFormat.GZIP:
                     case CompressionFormat.LZMA:
                         await Task.Run(() =>
                         {

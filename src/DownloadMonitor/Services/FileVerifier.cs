@@ -8,7 +8,7 @@ public class FileVerifier(Action<string>? logger = null) : IFileVerifier
 {
     private readonly Action<string>? _logger = logger;
 
-    public event EventHandler<(int VerifiedCount, int TotalCount)>? ProgressChanged;
+    public event EventHandler<(int current, int total)>? ProgressChanged;
     public event EventHandler<VerificationFailure>? FileVerificationFailed;
 
     public async Task<VerificationResult> VerifySessionAsync(DownloadSession session, CancellationToken cancellationToken = default)
