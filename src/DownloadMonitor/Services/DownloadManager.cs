@@ -406,7 +406,9 @@ public class DownloadManager : IDownloadManager
 
                 if (readyTasks.Count > 0)
                 {
-                    SetStage(DownloadStage.Processing);
+                    // Files already downloaded are processed during a pause, which keeps its stage.
+                    if (!_currentSession.IsPaused)
+                        SetStage(DownloadStage.Processing);
 
                     foreach (var task in readyTasks)
                     {
