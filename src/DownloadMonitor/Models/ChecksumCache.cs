@@ -20,8 +20,9 @@ public class ChecksumCache
 
     /// <summary>
     /// Paths differing only in case share one entry, so "Data/A.pak" and "data/a.pak" hit the same
-    /// hash.
+    /// hash. Loading fills this dictionary rather than replacing it, so loaded keys ignore case too.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, CachedFileEntry> Entries { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     [JsonIgnore] public int CacheHits { get; private set; }
