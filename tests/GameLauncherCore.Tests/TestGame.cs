@@ -116,8 +116,7 @@ internal sealed class TestGame : IDisposable
             items.Add(new VersionItem(path, new FileInfo(source)));
         }
 
-        var zipPath = WriteFile(Path.Combine(Www, "SmartBundles", "core.zip"), []);
-        File.Delete(zipPath);
+        var zipPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Www, "SmartBundles")).FullName, "core.zip");
         using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
         {
             foreach (var item in items.Where(i => i.Path.StartsWith("data/")))
