@@ -25,9 +25,9 @@ public class FilePatchProgress : IOperationProgress, IProgressReporter
 
     public void ReportProgress(string operation, long currentPosition, long total)
     {
-        // Adds 0.5 after scaling to percent, so 1234 of 5000 gives 25.18. A zero total yields NaN
-        // or infinity, not an exception.
-        SinglePercentage = (float)((((double)currentPosition) / total * 100) + 0.5);
+        // Scales to percent, so 1234 of 5000 gives 24.68 and the final report gives 100. A zero
+        // total yields NaN or infinity, not an exception.
+        SinglePercentage = (float)(((double)currentPosition) / total * 100);
         patchManager.SetProgress(this);
     }
 }

@@ -130,6 +130,16 @@ public class DownloadManagerTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.Equal(DownloadStage.Cancelled, session.CurrentStage);
         Assert.False(File.Exists(Path.Combine(game.Install, "App_version.txt")));
+
+        var first = manager.StartDownloadFromVersionInfoAsync("game", "Game", game.Install, game.Manifest);
+        await WaitUntil(() => manager.GetProgress()?.BytesDownloaded > 0);
+        var firstSession = manager.CurrentSession!;
+        var second = await manager.StartDownloadFromVersionInfoAsync("game", "Game", Path.Combine(game.Root, "other"), game.Manifest);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        Assert.Equal(DownloadStage.Cancelled, firstSession.CurrentStage);
+        Assert.Equal(DownloadStage.Completed, second.CurrentStage);
+        Assert.False(second.IsCancelled);
     }
 
     [Fact]

@@ -48,6 +48,10 @@ public class PlanningTests : IDisposable
 
         await Assert.ThrowsAsync<InvalidDataException>(() => _planner.CreatePlanAsync(
             [escaping], Manifest([escaping]), Path.Combine(_dir, "install"), Path.Combine(_dir, "downloads")));
+
+        var sibling = new VersionItem("../game/x", "", 1);
+        await Assert.ThrowsAsync<InvalidDataException>(() => _planner.CreatePlanAsync(
+            [sibling], Manifest([sibling]), Path.Combine(_dir, "install", "Game"), Path.Combine(_dir, "downloads", "Game")));
     }
 
     [Fact]

@@ -97,12 +97,14 @@ public class DownloadManager : IDownloadManager
         // Create new cancellation token
         _cancellationTokenSource = new CancellationTokenSource();
         // Cancelling either the caller's token or the source that CancelAsync owns stops every
-        // stage.
-        var linkedToken = CancellationTokenSource.CreateLinkedTokenSource(
-            cancellationToken, _cancellationTokenSource.Token).Token;
+        // stage. The linked source is disposed when this run ends.
+        using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
+            cancellationToken, _cancellationTokenSource.Token);
+        var linkedToken = linkedTokenSource.Token;
 
-        // Create session
-        _currentSession = new DownloadSession
+        // Create session. This run and its stages act on this local, so a later start that
+        // replaces _currentSession is not touched by this run's stages or its cancel handler.
+        var session = _currentSession = new DownloadSession
         {
             GameId = gameId,
             GameName = gameName,
@@ -112,15 +114,15 @@ public class DownloadManager : IDownloadManager
             TempDirectory = GetTempDirectory(installDirectory, versionInfo.Name)
         };
         // Started before Stage 1 so that ElapsedTime covers analysis too.
-        _currentSession.Start();
+        session.Start();
 
         try
         {
             // ===== STAGE 1: ANALYSIS =====
-            await ExecuteStage1AnalysisAsync(linkedToken);
+            await ExecuteStage1AnalysisAsync(session, linkedToken);
 
             // Check if already up to date
-            if (_currentSession.Plan?.TotalFilesToDownload == 0)
+            if (session.Plan?.TotalFilesToDownload == 0)
             {
                 Log("[DownloadManager] Already up to date!");
                 
@@ -129,8 +131,8 @@ public class DownloadManager : IDownloadManager
                 {
                     // The up-to-date path skips Stages 3 to 5 but still writes the version file. A
                     // failure to write it is logged and not fatal.
-                    PatchUtils.SetVersion(_currentSession.InstallDirectory, "App", _currentSession.VersionInfo.Version);
-                    Log($"[DownloadManager] Version file created/updated: {_currentSession.VersionInfo.Version}");
+                    PatchUtils.SetVersion(session.InstallDirectory, "App", session.VersionInfo.Version);
+                    Log($"[DownloadManager] Version file created/updated: {session.VersionInfo.Version}");
                 }
                 catch (Exception ex)
                 {
@@ -138,34 +140,34 @@ public class DownloadManager : IDownloadManager
                 }
                 
                 // Complete runs before the events so handlers see the final state.
-                _currentSession.Complete();
+                session.Complete();
                 StageChanged?.Invoke(this, DownloadStage.Completed);
-                DownloadCompleted?.Invoke(this, _currentSession);
-                return _currentSession;
+                DownloadCompleted?.Invoke(this, session);
+                return session;
             }
 
             // ===== STAGE 3: DOWNLOAD & PROCESSING =====
-            await ExecuteStage3DownloadAndProcessAsync(linkedToken);
+            await ExecuteStage3DownloadAndProcessAsync(session, linkedToken);
 
             // ===== STAGE 4: FINALIZATION =====
-            await ExecuteStage4FinalizationAsync(linkedToken);
+            await ExecuteStage4FinalizationAsync(session, linkedToken);
 
             // ===== STAGE 5: VERIFICATION =====
-            await ExecuteStage5VerificationAsync(linkedToken);
+            await ExecuteStage5VerificationAsync(session, linkedToken);
 
             // Mark complete
-            _currentSession.Complete();
+            session.Complete();
             StageChanged?.Invoke(this, DownloadStage.Completed);
-            DownloadCompleted?.Invoke(this, _currentSession);
+            DownloadCompleted?.Invoke(this, session);
 
-            Log($"[DownloadManager] Download completed successfully in {_currentSession.Progress.ElapsedTime}");
-            return _currentSession;
+            Log($"[DownloadManager] Download completed successfully in {session.Progress.ElapsedTime}");
+            return session;
         }
         catch (OperationCanceledException)
         {
             // This catch sits before the general one so that cancellation ends as Cancelled, not
             // Failed. It rethrows so the caller still observes the cancellation.
-            _currentSession.Cancel();
+            session.Cancel();
             StageChanged?.Invoke(this, DownloadStage.Cancelled);
             Log("[DownloadManager] Download cancelled");
             throw;
@@ -174,7 +176,7 @@ public class DownloadManager : IDownloadManager
         {
             // The session records the failure before DownloadFailed fires, so handlers see the
             // Failed state. The exception is then rethrown to the caller.
-            _currentSession.Fail(ex.Message);
+            session.Fail(ex.Message);
             StageChanged?.Invoke(this, DownloadStage.Failed);
             DownloadFailed?.Invoke(this, ex);
             Log($"[DownloadManager] Download failed: {ex.Message}");
@@ -322,40 +324,40 @@ public class DownloadManager : IDownloadManager
     /// <summary>
     /// This also runs Stage 2. The caller relies on Plan being set when this returns.
     /// </summary>
-    private async Task ExecuteStage1AnalysisAsync(CancellationToken cancellationToken)
+    private async Task ExecuteStage1AnalysisAsync(DownloadSession session, CancellationToken cancellationToken)
     {
         Log("[DownloadManager] ===== STAGE 1: ANALYSIS =====");
-        SetStage(DownloadStage.Analyzing);
+        SetStage(session, DownloadStage.Analyzing);
 
         // Analyze files
         var changedItems = await _fileAnalyzer.AnalyzeFilesAsync(
-            _currentSession!.VersionInfo,
-            _currentSession.InstallDirectory,
+            session.VersionInfo,
+            session.InstallDirectory,
             cancellationToken);
 
         Log($"[DownloadManager] Files needing update: {changedItems.Count}");
 
         // ===== STAGE 2: PLANNING =====
         Log("[DownloadManager] ===== STAGE 2: PLANNING =====");
-        SetStage(DownloadStage.Planning);
+        SetStage(session, DownloadStage.Planning);
 
         // Create download/processing plan
         var plan = await _downloadPlanner.CreatePlanAsync(
             changedItems,
-            _currentSession.VersionInfo,
-            _currentSession.InstallDirectory,
-            _currentSession.DownloadsDirectory,
+            session.VersionInfo,
+            session.InstallDirectory,
+            session.DownloadsDirectory,
             cancellationToken);
 
         // Plan must be assigned before Stage 3 and before the progress handlers, which read it
         // from the session.
-        _currentSession.Plan = plan;
+        session.Plan = plan;
 
         // Update progress totals
-        _currentSession.Progress.TotalBytesToDownload = plan.TotalDownloadBytes;
-        _currentSession.Progress.TotalBytesToProcess = plan.TotalProcessingBytes;
-        _currentSession.Progress.TotalFilesToDownload = plan.TotalFilesToDownload;
-        _currentSession.Progress.TotalFilesToProcess = plan.TotalFilesToProcess;
+        session.Progress.TotalBytesToDownload = plan.TotalDownloadBytes;
+        session.Progress.TotalBytesToProcess = plan.TotalProcessingBytes;
+        session.Progress.TotalFilesToDownload = plan.TotalFilesToDownload;
+        session.Progress.TotalFilesToProcess = plan.TotalFilesToProcess;
 
         // ALWAYS fire Downloaded(0, total) event so UI header updates
         FilesDownloadedCountChanged?.Invoke(this, (0, plan.TotalFilesToDownload));
@@ -369,12 +371,12 @@ public class DownloadManager : IDownloadManager
     /// Downloads and processing overlap. A polling loop starts each processing task as soon as the
     /// plan reports it ready, while downloads are still running.
     /// </summary>
-    private async Task ExecuteStage3DownloadAndProcessAsync(CancellationToken cancellationToken)
+    private async Task ExecuteStage3DownloadAndProcessAsync(DownloadSession session, CancellationToken cancellationToken)
     {
         Log("[DownloadManager] ===== STAGE 3: DOWNLOAD & PROCESSING =====");
-        SetStage(DownloadStage.Downloading);
+        SetStage(session, DownloadStage.Downloading);
 
-        var plan = _currentSession!.Plan!;
+        var plan = session.Plan!;
         var processedTaskIds = new System.Collections.Concurrent.ConcurrentBag<string>();
         var processingTasks = new System.Collections.Concurrent.ConcurrentBag<Task>();
 
@@ -407,8 +409,8 @@ public class DownloadManager : IDownloadManager
                 if (readyTasks.Count > 0)
                 {
                     // Files already downloaded are processed during a pause, which keeps its stage.
-                    if (!_currentSession.IsPaused)
-                        SetStage(DownloadStage.Processing);
+                    if (!session.IsPaused)
+                        SetStage(session, DownloadStage.Processing);
 
                     foreach (var task in readyTasks)
                     {
@@ -477,18 +479,18 @@ public class DownloadManager : IDownloadManager
     /// Cleanup and version-file failures are only logged, so an install whose files are in place is
     /// not failed for them.
     /// </summary>
-    private async Task ExecuteStage4FinalizationAsync(CancellationToken cancellationToken)
+    private async Task ExecuteStage4FinalizationAsync(DownloadSession session, CancellationToken cancellationToken)
     {
         Log("[DownloadManager] ===== STAGE 4: FINALIZATION =====");
-        SetStage(DownloadStage.Finalizing);
+        SetStage(session, DownloadStage.Finalizing);
 
         // Cleanup temp files
         try
         {
             // Only the Downloads folder is removed. The shared parent and Temp folders stay.
-            if (Directory.Exists(_currentSession!.DownloadsDirectory))
+            if (Directory.Exists(session.DownloadsDirectory))
             {
-                Directory.Delete(_currentSession.DownloadsDirectory, true);
+                Directory.Delete(session.DownloadsDirectory, true);
                 Log("[DownloadManager] Cleaned up downloads directory");
             }
         }
@@ -498,13 +500,13 @@ public class DownloadManager : IDownloadManager
         }
 
         // Create bundle marker
-        if (_currentSession.Plan?.SmartBundles.Count > 0)
+        if (session.Plan?.SmartBundles.Count > 0)
         {
             // This write is outside any try, so unlike cleanup and the version file, a failure
             // here fails the whole session. The marker is written only when the plan used smart
             // bundles.
             await File.WriteAllTextAsync(
-                Path.Combine(_currentSession.InstallDirectory, ".bundle_installed"),
+                Path.Combine(session.InstallDirectory, ".bundle_installed"),
                 $"Installed from Smart Bundles on {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}",
                 cancellationToken);
         }
@@ -514,8 +516,8 @@ public class DownloadManager : IDownloadManager
         {
             // This runs before Stage 5, so the version file already holds the new version if
             // verification then throws.
-            PatchUtils.SetVersion(_currentSession.InstallDirectory, "App", _currentSession.VersionInfo.Version);
-            Log($"[DownloadManager] Version file created: {_currentSession.VersionInfo.Version}");
+            PatchUtils.SetVersion(session.InstallDirectory, "App", session.VersionInfo.Version);
+            Log($"[DownloadManager] Version file created: {session.VersionInfo.Version}");
         }
         catch (Exception ex)
         {
@@ -529,19 +531,19 @@ public class DownloadManager : IDownloadManager
     /// Failed files are copied into the session before throwing, so callers can read which files
     /// failed from the session.
     /// </summary>
-    private async Task ExecuteStage5VerificationAsync(CancellationToken cancellationToken)
+    private async Task ExecuteStage5VerificationAsync(DownloadSession session, CancellationToken cancellationToken)
     {
         Log("[DownloadManager] ===== STAGE 5: VERIFICATION =====");
-        SetStage(DownloadStage.Verifying);
+        SetStage(session, DownloadStage.Verifying);
 
-        var result = await _fileVerifier.VerifySessionAsync(_currentSession!, cancellationToken);
+        var result = await _fileVerifier.VerifySessionAsync(session, cancellationToken);
 
         if (!result.IsSuccess)
         {
             Log($"[DownloadManager] Verification failed for {result.FilesFailedCount} files");
             foreach (var failure in result.FailedFiles)
             {
-                _currentSession.FailedFiles.Add(new FailedFileInfo
+                session.FailedFiles.Add(new FailedFileInfo
                 {
                     FilePath = failure.FilePath,
                     ErrorMessage = $"{failure.Reason}: expected {failure.ExpectedChecksum}, got {failure.ActualChecksum}",
@@ -562,12 +564,12 @@ public class DownloadManager : IDownloadManager
     /// Both the session and its progress are set so that snapshots report the same stage as
     /// StageChanged. Does nothing when there is no session.
     /// </summary>
-    private void SetStage(DownloadStage stage)
+    private void SetStage(DownloadSession? session, DownloadStage stage)
     {
-        if (_currentSession != null)
+        if (session != null)
         {
-            _currentSession.CurrentStage = stage;
-            _currentSession.Progress.CurrentStage = stage;
+            session.CurrentStage = stage;
+            session.Progress.CurrentStage = stage;
             StageChanged?.Invoke(this, stage);
         }
     }

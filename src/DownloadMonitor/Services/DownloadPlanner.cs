@@ -226,14 +226,14 @@ public class DownloadPlanner : IDownloadPlanner
     /// <summary>
     /// Adds a trailing separator before the prefix check so that a sibling such as "game2" does not
     /// pass as being inside "game". An empty base means the current directory. The comparison
-    /// ignores case on every platform.
+    /// keeps case, so a sibling "Game" is not inside "game" where the file system tells them apart.
     /// </summary>
     private static bool IsWithinDirectory(string baseDirectory, string relativePath)
     {
         var root = Path.GetFullPath(string.IsNullOrEmpty(baseDirectory) ? "." : baseDirectory);
         var rootWithSeparator = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
         var fullPath = Path.GetFullPath(Path.Combine(root, relativePath));
-        return fullPath.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase);
+        return fullPath.StartsWith(rootWithSeparator, StringComparison.Ordinal);
     }
 
     /// <summary>

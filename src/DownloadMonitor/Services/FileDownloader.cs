@@ -14,13 +14,13 @@ public class FileDownloader : IFileDownloader
 {
     private readonly HttpClient _httpClient;
     private readonly Action<string>? _logger;
-    private readonly SemaphoreSlim _downloadSemaphore;
     private CancellationTokenSource? _pauseCts;
     private bool _isPaused;
     private bool _isCancelled;
     private readonly ConcurrentDictionary<string, long> _taskBytesDownloaded = new();
     private long _lastTotalBytes;
     private DateTime _lastSpeedUpdate = DateTime.UtcNow;
+    private readonly object _speedLock = new();
 
     public event EventHandler<(string taskId, long bytesDownloaded, long totalBytes)>? DownloadProgressChanged;
     public event EventHandler<DownloadTask>? DownloadCompleted;
@@ -34,9 +34,6 @@ public class FileDownloader : IFileDownloader
     {
         _logger = logger;
         MaxConcurrentDownloads = maxConcurrentDownloads;
-        // The semaphore is sized once here. Setting MaxConcurrentDownloads later does not change
-        // how many downloads actually run at once.
-        _downloadSemaphore = new SemaphoreSlim(maxConcurrentDownloads, maxConcurrentDownloads);
         _httpClient = new HttpClient
         {
             Timeout = TimeSpan.FromMinutes(30)
@@ -107,9 +104,9 @@ public class FileDownloader : IFileDownloader
 
                         // 更新任务进度
                         task.BytesDownloaded = bytesReceived;
-                        // These per-task totals feed the speed figure. A retry restarts the count
-                        // from zero, which can make the reported speed go negative.
-                        _taskBytesDownloaded[task.TaskId] = bytesReceived;
+                        // These per-task totals feed the speed figure. They count every byte
+                        // received, so a retry adds to its task's total and never lowers it.
+                        _taskBytesDownloaded.AddOrUpdate(task.TaskId, bytesRead, (_, total) => total + bytesRead);
 
                         // 每100ms报告一次进度
                         if ((DateTime.UtcNow - lastProgressReport).TotalMilliseconds >= 100)
@@ -160,9 +157,13 @@ public class FileDownloader : IFileDownloader
 
         _taskBytesDownloaded.Clear();
         // Flags and counters are reset at the start of each run, so a Cancel from a previous run
-        // does not block this one.
+        // does not block this one and the first speed is measured from this run's start.
         _isCancelled = false;
         _isPaused = false;
+        _lastTotalBytes = 0;
+        _lastSpeedUpdate = DateTime.UtcNow;
+        // Sized from MaxConcurrentDownloads at each run, so a change to the setting takes effect.
+        using var downloadSemaphore = new SemaphoreSlim(MaxConcurrentDownloads, MaxConcurrentDownloads);
 
         // 按优先级排序任务
         var sortedTasks = plan.GetSortedDownloadTasks().ToList();
@@ -172,14 +173,14 @@ public class FileDownloader : IFileDownloader
         {
             // Tasks are started in priority order, but the order they grab semaphore slots in is
             // not guaranteed to follow it.
-            await _downloadSemaphore.WaitAsync(cancellationToken);
+            await downloadSemaphore.WaitAsync(cancellationToken);
             try
             {
                 await DownloadAsync(task, cancellationToken);
             }
             finally
             {
-                _downloadSemaphore.Release();
+                downloadSemaphore.Release();
             }
         });
 
@@ -214,18 +215,22 @@ public class FileDownloader : IFileDownloader
     /// </summary>
     private void UpdateSpeed()
     {
-        var now = DateTime.UtcNow;
-        var elapsed = (now - _lastSpeedUpdate).TotalSeconds;
-
-        if (elapsed >= 1.0)
+        // Parallel downloads call this together, so the baseline is read and moved under a lock.
+        lock (_speedLock)
         {
-            var totalBytes = _taskBytesDownloaded.Values.Sum();
+            var now = DateTime.UtcNow;
+            var elapsed = (now - _lastSpeedUpdate).TotalSeconds;
 
-            var speed = (totalBytes - _lastTotalBytes) / elapsed;
-            SpeedChanged?.Invoke(this, speed);
+            if (elapsed >= 1.0)
+            {
+                var totalBytes = _taskBytesDownloaded.Values.Sum();
 
-            _lastTotalBytes = totalBytes;
-            _lastSpeedUpdate = now;
+                var speed = (totalBytes - _lastTotalBytes) / elapsed;
+                SpeedChanged?.Invoke(this, speed);
+
+                _lastTotalBytes = totalBytes;
+                _lastSpeedUpdate = now;
+            }
         }
     }
 

@@ -8,7 +8,6 @@ namespace GameLauncherCore.DownloadMonitor.Services;
 public class FileProcessor(Action<string>? logger = null, int maxConcurrentProcessing = 20) : IFileProcessor
 {
     private readonly Action<string>? _logger = logger;
-    private readonly SemaphoreSlim _processingSemaphore = new(maxConcurrentProcessing, maxConcurrentProcessing);
     private bool _isCancelled = false;
 
     public int MaxConcurrentProcessing { get; set; } = maxConcurrentProcessing;
@@ -83,19 +82,21 @@ public class FileProcessor(Action<string>? logger = null, int maxConcurrentProce
             task.Status = ProcessingTaskStatus.Pending;
         }
 
-        // Process tasks in parallel with concurrency limit
+        // Process tasks in parallel with concurrency limit, sized from MaxConcurrentProcessing at
+        // each run so that a change to the setting takes effect.
+        using var processingSemaphore = new SemaphoreSlim(MaxConcurrentProcessing, MaxConcurrentProcessing);
         var processingTasks = plan.ProcessingTasks
             .Where(t => t.Status == ProcessingTaskStatus.Pending)
             .Select(async task =>
             {
-                await _processingSemaphore.WaitAsync(cancellationToken);
+                await processingSemaphore.WaitAsync(cancellationToken);
                 try
                 {
                     await ProcessAsync(task, cancellationToken);
                 }
                 finally
                 {
-                    _processingSemaphore.Release();
+                    processingSemaphore.Release();
                 }
             });
 
@@ -314,6 +315,11 @@ public class FileProcessor(Action<string>? logger = null, int maxConcurrentProce
             }
 
             task.FilesProcessed = 1;
+
+            // Both files are closed before the source is deleted: Windows refuses to delete an open
+            // file.
+            sourceStream.Dispose();
+            targetStream.Dispose();
 
             // Clean up source file after successful copy
             try

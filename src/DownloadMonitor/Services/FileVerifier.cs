@@ -45,7 +45,7 @@ public class FileVerifier(Action<string>? logger = null) : IFileVerifier
         {
             if (cancellationToken.IsCancellationRequested)
             {
-                return;
+                throw new OperationCanceledException(cancellationToken);
             }
 
             var filePath = Path.Combine(rootPath, file.Path);
@@ -167,7 +167,7 @@ public class FileVerifier(Action<string>? logger = null) : IFileVerifier
 
             return null; // File verified successfully
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new VerificationFailure
             {
