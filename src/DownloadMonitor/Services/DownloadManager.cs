@@ -562,16 +562,13 @@ public class DownloadManager : IDownloadManager
 
     /// <summary>
     /// Both the session and its progress are set so that snapshots report the same stage as
-    /// StageChanged. Does nothing when there is no session.
+    /// StageChanged.
     /// </summary>
-    private void SetStage(DownloadSession? session, DownloadStage stage)
+    private void SetStage(DownloadSession session, DownloadStage stage)
     {
-        if (session != null)
-        {
-            session.CurrentStage = stage;
-            session.Progress.CurrentStage = stage;
-            StageChanged?.Invoke(this, stage);
-        }
+        session.CurrentStage = stage;
+        session.Progress.CurrentStage = stage;
+        StageChanged?.Invoke(this, stage);
     }
 
     /// <summary>
