@@ -27,7 +27,7 @@ public class FilePatchProgress : IOperationProgress, IProgressReporter
     {
         // Scales to percent, so 1234 of 5000 gives 24.68 and the final report gives 100. A zero
         // total yields NaN or infinity, not an exception.
-        SinglePercentage = (float)(((double)currentPosition) / total * 100);
+        SinglePercentage = (float)((double)currentPosition / total * 100);
         patchManager.SetProgress(this);
     }
 }

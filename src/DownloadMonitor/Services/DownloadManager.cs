@@ -212,7 +212,7 @@ public class DownloadManager : IDownloadManager
         }
 
         // Use directory from local manifest path as install directory
-        var installDirectory = System.IO.Path.GetDirectoryName(localManifestPath) ?? ".";
+        var installDirectory = Path.GetDirectoryName(localManifestPath) ?? ".";
 
         return await StartDownloadFromVersionInfoAsync(
             gameId, gameName, installDirectory, versionInfo, cancellationToken);

@@ -134,7 +134,7 @@ public class DownloadPlanner : IDownloadPlanner
         // 按 Bundle 分组文件
         var bundleGroupedFiles = filesInBundles
             .Where(f => !string.IsNullOrEmpty(f.BundleId))
-            .GroupBy(static f => f.BundleId!)
+            .GroupBy(static f => f.BundleId)
             .ToDictionary(static g => g.Key, g => g.ToList());
 
         // 为每个 Bundle 做智能决策
